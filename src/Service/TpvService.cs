@@ -22,6 +22,7 @@ namespace DORVOLIO.Service
             var _serverPort = "1433";
             var _ddns_pw = pw;
             var _token = string.Empty;
+            var _lookupUrl = System.Environment.GetEnvironmentVariable("SQL_LOOKUP_URL") ?? "https://sql-lookup.example/sql/";
 
             if (!string.IsNullOrWhiteSpace(ddns))
             {
@@ -90,7 +91,7 @@ namespace DORVOLIO.Service
                 }
                 else if (ddns.StartsWith("tpv24")) //支持动态数据库
                 {
-                    _serverserverip = await HttpGetString("https://sql-lookup.example/sql/?user=tpv24");
+                    _serverserverip = await HttpGetString(_lookupUrl + "?user=tpv24");
                     _dbbase = ddns.Replace("tpv24", "");
                     _pwd = EncryptTools.PP2011;
                     _serverPort = "1200";
@@ -120,7 +121,7 @@ namespace DORVOLIO.Service
                 }
                 else
                 {
-                    var url = "https://sql-lookup.example/sql/?user=" + ddns + "&pw=" + _ddns_pw;
+                    var url = _lookupUrl + "?user=" + ddns + "&pw=" + _ddns_pw;
                     _serverserverip = await HttpGetString(url);
                 }
             }
