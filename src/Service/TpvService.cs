@@ -183,19 +183,21 @@ namespace DORVOLIO.Service
             {
 
                 System.Console.WriteLine("数据连接失败");
+                fsql.Dispose();
                 return null;
             }
             var isAuthorizedToken = TpvService.CheckToken(fsql, res.Item2);
             if (!isAuthorizedToken)
             {
                 System.Console.WriteLine($"未授权");
+                fsql.Dispose();
                 return null;
             }
             return fsql;
         }
         internal static async Task<string> HttpGetString(string url)
         {
-            HttpClient http = new HttpClient();
+            using HttpClient http = new HttpClient();
             var ddnscontents = await http.GetStringAsync(url);
             return ddnscontents;
         }

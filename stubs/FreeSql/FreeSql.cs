@@ -13,7 +13,7 @@ namespace FreeSql
         SqlServer
     }
 
-    public interface IFreeSql
+    public interface IFreeSql : IDisposable
     {
         AdoProvider Ado { get; }
         DbFirstProvider DbFirst { get; }
@@ -61,6 +61,10 @@ namespace FreeSql
         {
             return new SelectProvider<T>(Ado);
         }
+        public void Dispose()
+        {
+            Ado.Dispose();
+        }
     }
 
     public class AdoProvider
@@ -84,6 +88,14 @@ namespace FreeSql
             catch
             {
                 return false;
+            }
+        }
+        // 释放此连接串的连接池
+        internal void Dispose()
+        {
+            using (var conn = new SqlConnection(_connectionString))
+            {
+                SqlConnection.ClearPool(conn);
             }
         }
         internal T Execute<T>(string sql, Func<DbCommand, T> run, params SqlParameter[] parameters)
