@@ -15,7 +15,7 @@ namespace DORVOLIO.Service
             // sql server 登录名
             var _uid = "sa";
             var _pwd = EncryptTools.PP2000;
-            var _serverserverip = "";
+            var _serverIp = "";
             // 实例名，不是可以忽略
             var _serverName = @"\sqlexpress";
             // 端口号，不是1433都要带上
@@ -57,18 +57,18 @@ namespace DORVOLIO.Service
                     try
                     {
                         ddns = ddns.Replace(" ", "+");
-                        _serverserverip = EncryptTools.CryptAES.DecryptByAES(ddns);
+                        _serverIp = EncryptTools.CryptAES.DecryptByAES(ddns);
                         _pwd = EncryptTools.PP2011;
                     }
                     catch { }
                 }
                 else if (ddns.EndsWith("dnsdojo.com"))
                 {
-                    _serverserverip = ddns;
+                    _serverIp = ddns;
                 }
                 else if (ddns.StartsWith("zaku"))
                 {
-                    _serverserverip = ".";
+                    _serverIp = ".";
                     var dbbase = ddns.Replace("zaku", "");
                     if (dbbase.Length > 1)
                     {
@@ -79,7 +79,7 @@ namespace DORVOLIO.Service
                 }
                 else if (ddns.StartsWith("dev_"))   //开发
                 {
-                    _serverserverip = ".";
+                    _serverIp = ".";
                     var dbbase = ddns.Replace("dev_", "");
                     if (dbbase.Length > 1)
                     {
@@ -91,7 +91,7 @@ namespace DORVOLIO.Service
                 }
                 else if (ddns.StartsWith("tpv24")) //支持动态数据库
                 {
-                    _serverserverip = await HttpGetString(_lookupUrl + "?user=tpv24");
+                    _serverIp = await HttpGetString(_lookupUrl + "?user=tpv24");
                     _dbbase = ddns.Replace("tpv24", "");
                     _pwd = EncryptTools.PP2011;
                     _serverPort = "1200";
@@ -99,7 +99,7 @@ namespace DORVOLIO.Service
                 }
                 else if (ddns.StartsWith("local"))
                 {
-                    _serverserverip = "pos.example";
+                    _serverIp = "pos.example";
                     var dbbase = ddns.Replace("local", "");
                     if (dbbase.Length > 1)
                     {
@@ -111,7 +111,7 @@ namespace DORVOLIO.Service
                 }
                 else if (ddns == "." || ddns.StartsWith(".,"))
                 {
-                    _serverserverip = ".";
+                    _serverIp = ".";
                     if (ddns.StartsWith(".,"))
                     {
                         _dbbase = ddns.Replace(".,", "");
@@ -122,15 +122,15 @@ namespace DORVOLIO.Service
                 else
                 {
                     var url = _lookupUrl + "?user=" + ddns + "&pw=" + _ddns_pw;
-                    _serverserverip = await HttpGetString(url);
+                    _serverIp = await HttpGetString(url);
                 }
             }
             //获取远程连接方式
-            if (string.IsNullOrWhiteSpace(_serverserverip))
+            if (string.IsNullOrWhiteSpace(_serverIp))
             {
                 return (null, null);
             }
-            var serverNameFin = _serverserverip + _serverName + "," + _serverPort;
+            var serverNameFin = _serverIp + _serverName + "," + _serverPort;
             var connstr = "Data Source=" + serverNameFin + ";Initial Catalog=" + _dbbase + ";Persist Security Info=True;User ID=" + _uid + ";Password=" + _pwd + ";min pool size=1;connection lifetime=15";
             return (connstr, _token);
         }
