@@ -137,28 +137,28 @@ namespace DORVOLIO.Service
 
         public static bool CheckToken(IFreeSql fsql, string token)
         {
-            bool x = true;
+            bool authorized = true;
             try
             {
                 if (fsql.DbFirst.ExistsTable("Tokens", true))
                 {
-                    var ba = fsql.Select<Tokens>().Where(a => (int)a.Type == 11 && a.Token != null).First();
-                    if (ba != null)
+                    var tokenRow = fsql.Select<Tokens>().Where(a => (int)a.Type == 11 && a.Token != null).First();
+                    if (tokenRow != null)
                     {
-                        x = token == ba.Token;
-                        if (!x)
+                        authorized = token == tokenRow.Token;
+                        if (!authorized)
                         {
                             System.Console.WriteLine("未授权");
                         }
                     }
                     else
                     {
-                        x = true;
+                        authorized = true;
                     }
                 }
             }
             catch { }
-            return x;
+            return authorized;
         }
         public static async Task<IFreeSql> GenFsql(string connectionString, bool useMonitorCommand = false)
         {
