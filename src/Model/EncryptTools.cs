@@ -51,18 +51,14 @@ namespace DORVOLIO.Model
         }
         public static string passwordhash(string password, bool direct = true)
         {
-            string temp;
             using (SHA1 sha = SHA1.Create())
             {
                 var hashBytes = sha.ComputeHash(Encoding.UTF8.GetBytes(password));
 
-                temp = direct
+                return direct
                 ? $"{string.Join("", hashBytes.Select(x => x.ToString("x2")).ToArray())}9527=="
                 : $"new byte[] {{ {string.Join(",", hashBytes.Select(x => $"0x{x.ToString("x2")}").ToArray())} }} ";
             }
-
-
-            return temp;
         }
         /// <summary>
         /// AES加密及解密，可用于webconfig等加密
@@ -115,7 +111,7 @@ namespace DORVOLIO.Model
                     if (string.IsNullOrWhiteSpace(input))
                         return input;
                     byte[] base64Bytes = System.Convert.FromBase64String(input);
-                    using (Aes aes = System.Security.Cryptography.Aes.Create())
+                    using (Aes aes = Aes.Create())
                     {
                         aes.Mode = CipherMode.CBC;   //解密模式要和加密模式一致
                         aes.Padding = PaddingMode.PKCS7;

@@ -179,7 +179,7 @@ namespace DORVOLIO.Service
                 fsqlBuilder.UseMonitorCommand(cmd => System.Console.WriteLine($"\r\n SQL==> \r\n{cmd.CommandText}"), null);
             }
             IFreeSql fsql = fsqlBuilder.UseNoneCommandParameter(true).Build();
-            if (!fsql.Ado!.ExecuteConnectTest())
+            if (!fsql.Ado.ExecuteConnectTest())
             {
 
                 System.Console.WriteLine("数据连接失败");
@@ -189,7 +189,7 @@ namespace DORVOLIO.Service
             var isAuthorizedToken = TpvService.CheckToken(fsql, res.Item2);
             if (!isAuthorizedToken)
             {
-                System.Console.WriteLine($"未授权");
+                System.Console.WriteLine("未授权");
                 fsql.Dispose();
                 return null;
             }
@@ -198,8 +198,7 @@ namespace DORVOLIO.Service
         internal static async Task<string> HttpGetString(string url)
         {
             using HttpClient http = new HttpClient();
-            var ddnscontents = await http.GetStringAsync(url);
-            return ddnscontents;
+            return await http.GetStringAsync(url);
         }
     }
 }
